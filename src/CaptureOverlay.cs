@@ -16,6 +16,10 @@ using System.Windows.Forms;
 
 namespace JiaXinTie
 {
+    /// <summary>
+    /// What Finish hands the finished selection to the completion callback for.
+    /// </summary>
+    public enum CaptureAction { Copy, Save, Pin }
     public sealed class CaptureOverlay : Form
     {
         /// <summary>

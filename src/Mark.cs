@@ -144,3 +144,8 @@ public sealed class Mark
         }
     }
 }
+
+/// <summary>
+/// Move is the selection tool; Eraser removes marks and never becomes a mark itself.
+/// </summary>
+public enum DrawTool { Move, Rectangle, Ellipse, Line, Arrow, Pen, Highlighter, Mosaic, Text, Eraser }
