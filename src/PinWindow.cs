@@ -6,7 +6,6 @@
  */
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace JiaXinTie {
@@ -35,7 +34,7 @@ namespace JiaXinTie {
    DoubleBuffered=true;Text="夹心贴 · 贴图";ClientSize=image.Size;Cursor=Cursors.SizeAll;
    FormClosed+=delegate{this.image.Dispose();};
   }
-  void Zoom(float value){zoom=value;ClientSize=new Size(Math.Max(1,(int)Math.Round(image.Width*zoom)),Math.Max(1,(int)Math.Round(image.Height*zoom)));Invalidate();}
+  void Zoom(float value){zoom=value;ClientSize=new Size((int)Math.Round(image.Width*zoom),(int)Math.Round(image.Height*zoom));Invalidate();}
   /// <summary>
   /// Does the action of a key that is one of the pin's four keys and returns true; any other key
   /// returns false so that the caller can handle it. An error in copy or save is shown and the
@@ -52,11 +51,7 @@ namespace JiaXinTie {
    return true;
   }
   protected override bool ProcessCmdKey(ref Message msg,Keys keyData){return TryShortcut((int)keyData)||base.ProcessCmdKey(ref msg,keyData);}
-  protected override void OnPaint(PaintEventArgs e){
-   e.Graphics.InterpolationMode=zoom==1?InterpolationMode.NearestNeighbor:InterpolationMode.HighQualityBicubic;
-   e.Graphics.PixelOffsetMode=PixelOffsetMode.Half;
-   e.Graphics.DrawImage(image,ClientRectangle);
-  }
+  protected override void OnPaint(PaintEventArgs e){e.Graphics.DrawImage(image,ClientRectangle);}
   protected override void OnMouseDown(MouseEventArgs e){base.OnMouseDown(e);if(e.Button==MouseButtons.Left)grab=e.Location;}
   protected override void OnMouseMove(MouseEventArgs e){base.OnMouseMove(e);if(e.Button==MouseButtons.Left)Location=new Point(Left+e.X-grab.X,Top+e.Y-grab.Y);}
   protected override void OnMouseWheel(MouseEventArgs e){
