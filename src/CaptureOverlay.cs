@@ -449,7 +449,8 @@ namespace JiaXinTie
         {
             base.OnMouseDoubleClick(e);
             // Double-clicking inside the selection with the Move tool finishes with Copy.
-            if (e.Button == MouseButtons.Left && tool == DrawTool.Move && selection.Contains(e.Location)) CopySelection();
+            // The second press has already started a move, so it is ended first.
+            if (e.Button == MouseButtons.Left && tool == DrawTool.Move && selection.Contains(e.Location)) { dragging = false; Capture = false; CopySelection(); }
         }
         protected override void OnMouseClick(MouseEventArgs e)
         {
@@ -511,7 +512,7 @@ namespace JiaXinTie
         {
             if (textEntry == null) return;
             string text = textEntry.Text;
-            Controls.Remove(textEntry); textEntry.Dispose(); textEntry = null;
+            Controls.Remove(textEntry); textEntry.Dispose(); textEntry.Font.Dispose(); textEntry = null;
             if (current != null && !string.IsNullOrWhiteSpace(text)) { current.Text = text; AddMark(current); }
             current = null; Focus();
         }

@@ -93,7 +93,10 @@ public class CaptureOverlayTests
         TestSupport.Drag(overlay, new Point(30, 20), new Point(50, 30));
         // Handle 4 is the bottom-right corner, now at (80, 50).
         TestSupport.Drag(overlay, new Point(81, 51), new Point(100, 70));
+        // A double-click's second press comes before the double-click event, its release after.
+        TestSupport.Mouse(overlay, "OnMouseDown", 50, 50, MouseButtons.Left, 2);
         TestSupport.Mouse(overlay, "OnMouseDoubleClick", 50, 50, MouseButtons.Left, 2);
+        TestSupport.Mouse(overlay, "OnMouseUp", 50, 50, MouseButtons.Left, 2);
         var (image, action) = Assert.Single(finished);
         Assert.Equal(CaptureAction.Copy, action);
         Assert.Equal(new Size(60, 50), image.Size);
