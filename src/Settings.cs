@@ -16,7 +16,7 @@ namespace JiaXinTie;
 public sealed class Settings
 {
     [DataMember] public string SaveDirectory;
-    [DataMember] public int CacheLimit = 3;
+    [DataMember] public int CacheLimit = ShotStore.Limit;
     [DataMember] public int CaptureKey = (int)System.Windows.Forms.Keys.F1;
     [DataMember] public int CopyKey = (int)System.Windows.Forms.Keys.F1;
     [DataMember] public int SaveKey = (int)System.Windows.Forms.Keys.S;
