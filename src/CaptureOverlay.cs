@@ -181,16 +181,13 @@ namespace JiaXinTie
             Controls.Add(toolOptions);
             foreach (int size in new[] { 2, 4, 7 })
             {
-                // Each handler captures its own copy of the loop value, so the 4 button sets 4 and
-                // not the last size.
-                int chosen = size;
-                var width = OptionButton("粗细 " + size, "粗细", Color.FromArgb(70, 75, 81), size); width.Click += (s, ev) => strokeWidth = chosen;
+                var width = OptionButton("粗细 " + size, "粗细", Color.FromArgb(70, 75, 81), size); width.Click += (s, ev) => strokeWidth = size;
             }
             toolOptions.Controls.Add(new Panel { Width = 1, Height = 16, BackColor = Color.LightGray, Margin = new Padding(4, 4, 4, 0) });
             foreach (Color c in new[] { Color.FromArgb(242, 65, 65), Color.FromArgb(255, 192, 0), Color.FromArgb(82, 176, 57), Color.FromArgb(0, 120, 215), Color.FromArgb(153, 76, 209), Color.FromArgb(40, 42, 45), Color.White })
             {
-                Color chosen = c; var button = OptionButton("颜色 " + c.ToArgb().ToString("X8"), "颜色", c, 0);
-                button.Click += (s, ev) => { CommitText(); color = chosen; };
+                var button = OptionButton("颜色 " + c.ToArgb().ToString("X8"), "颜色", c, 0);
+                button.Click += (s, ev) => { CommitText(); color = c; };
             }
             var picker = OptionButton("自定义颜色", "调色板", Theme.Ink, 0);
             // The dialog opens on the current colour; cancelling leaves the colour unchanged.

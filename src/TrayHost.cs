@@ -144,7 +144,7 @@ namespace JiaXinTie {
   void RefreshRecent(){
    foreach(ToolStripItem old in recent.DropDownItems)if(old.Image!=null)old.Image.Dispose();
    recent.DropDownItems.Clear();
-   try{foreach(string file in store.Recent()){string keep=file;using(var thumb=ShotStore.LoadUnlocked(file)){var item=new ToolStripMenuItem(System.IO.File.GetLastWriteTime(file).ToString("MM-dd HH:mm:ss")+"  ·  点击贴图");item.Image=new Bitmap(thumb,new Size(36,24));item.Click+=delegate{try{using(var image=ShotStore.LoadUnlocked(keep))CreatePin(image);}catch(Exception ex){Program.ShowError(ex);}};recent.DropDownItems.Add(item);}}
+   try{foreach(string file in store.Recent()){using(var thumb=ShotStore.LoadUnlocked(file)){var item=new ToolStripMenuItem(System.IO.File.GetLastWriteTime(file).ToString("MM-dd HH:mm:ss")+"  ·  点击贴图");item.Image=new Bitmap(thumb,new Size(36,24));item.Click+=delegate{try{using(var image=ShotStore.LoadUnlocked(file))CreatePin(image);}catch(Exception ex){Program.ShowError(ex);}};recent.DropDownItems.Add(item);}}
     if(recent.DropDownItems.Count==0)recent.DropDownItems.Add(new ToolStripMenuItem("还没有截图"){Enabled=false});
    }catch(Exception ex){recent.DropDownItems.Add(new ToolStripMenuItem(ex.Message){Enabled=false});}
   }
