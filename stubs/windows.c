@@ -1,8 +1,9 @@
 /*
  * Stand-in for the parts of Windows' user32.dll and gdi32.dll that Native.cs calls, for running
  * under Mono. The build compiles this file once and ships it in the output folder as user32.dll
- * and as gdi32.dll. Hotkeys and DPI awareness only report success: no hotkey message is ever sent. The
- * screen is a device and is not rebuilt: BitBlt succeeds and leaves the target bitmap as it is.
+ * and as gdi32.dll. Hotkeys and DPI awareness only report success: no hotkey message is ever
+ * sent. The screen is a device and is not rebuilt: BitBlt succeeds and leaves the target bitmap as
+ * it is.
  */
 #include <stdint.h>
 
